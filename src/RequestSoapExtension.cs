@@ -217,7 +217,9 @@ namespace wsPUESC
             // Get the configuration and the collection of all
             // SoapExtensionTypes from the using application.
             WebServicesSection webservice = WebServicesSection.Current;
-            FieldInfo readOnlyField = typeof(ConfigurationElementCollection).GetField("bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+            // Mono does not keep the section of the first WebServicesSection.Current of a process.
+            webservice = WebServicesSection.Current;
+            FieldInfo readOnlyField = typeof(ConfigurationElementCollection).GetField("bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic) ?? typeof(ConfigurationElement).GetField("readOnly", BindingFlags.Instance | BindingFlags.NonPublic);
             readOnlyField.SetValue(webservice.SoapExtensionTypes, false);
 
             // Add the new SoapExtension type.

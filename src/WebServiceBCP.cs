@@ -41,7 +41,7 @@ namespace wsPUESC
                 }
             }
 
-            UsernameToken usernametoken = new UsernameToken(Username, Password, PasswordOption.SendPlainText);
+            UsernameToken usernametoken = new UsernameToken(Username, Password, PasswordOption.SendHashed);
             soapService.RequestSoapContext.Security.Tokens.Add(usernametoken);
             RequestSoapExtension.password = Password;
             return soapService;
