@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml;
+using PuescServer;
+using Xunit;
+
+namespace wsPUESC.Tests
+{
+    // One test at a time: RequestSoapExtension.password is static.
+    public class JobsTests : IDisposable
+    {
+        private const string SecurityError = "- A security error was encountered when verifying the message";
+
+        private readonly Server server;
+        private readonly string url;
+        private readonly string folder;
+
+        public JobsTests()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            server = new Server(url, new[] { "jan:tajne" });
+            server.Start();
+
+            folder = Path.Combine(Path.GetTempPath(), "wsPUESC-" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            Directory.Delete(folder, true);
+        }
+
+        private string Send(string password, string system, byte[] content)
+        {
+            string filename = folder + "deklaracja.xml";
+            File.WriteAllBytes(filename, content);
+            return Main.AcceptDocument("jan", password, system, filename, url, null, null, null, 0, false);
+        }
+
+        private static XmlNodeList Select(string result, string xpath)
+        {
+            XmlDocument summary = new XmlDocument();
+            summary.LoadXml(result);
+            return summary.SelectNodes(xpath);
+        }
+
+        [Fact]
+        public void SentDocumentsReplyIsFetchedBySysRefOnce()
+        {
+            string sysRef = Send("tajne", "AES", Encoding.UTF8.GetBytes("<deklaracja/>"));
+            Assert.False(sysRef.StartsWith("- "), sysRef);
+
+            string result = Main.GetDocumentBySysRef("jan", "tajne", "AES", url, sysRef, folder, 0, null, null, null, 0, false);
+            XmlNodeList documents = Select(result, "/dokumenty/dokument");
+            Assert.Equal(1, documents.Count);
+            Assert.Contains(sysRef, File.ReadAllText(folder + documents[0].Attributes["nazwa"].Value));
+
+            Assert.Equal("Brak nowych komunikatów do pobrania", Main.GetDocumentBySysRef2("jan", "tajne", "AES", url, sysRef, folder, 0, true, null, null, null, 0, false));
+        }
+
+        [Fact]
+        public void DocumentsOfTheDayComeWithTheSentFileAttached()
+        {
+            byte[] content = Encoding.UTF8.GetBytes("<deklaracja>zażółć</deklaracja>");
+            Send("tajne", "PoUS", content);
+
+            string result = Main.GetDocuments("jan", "tajne", "PoUS", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false);
+            XmlNodeList attachments = Select(result, "/dokumenty/dokument/zalacznik");
+            Assert.Equal(1, attachments.Count);
+            Assert.Equal(content, File.ReadAllBytes(folder + attachments[0].Attributes["nazwa"].Value));
+
+            Assert.Equal("Brak dokumentów spełniających kryteria", Main.GetDocuments("jan", "tajne", "SENT", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false));
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            Assert.Equal(SecurityError, Send("zle", "AES", Encoding.UTF8.GetBytes("<deklaracja/>")));
+        }
+
+        [Fact]
+        public void InputIsCheckedBeforeSending()
+        {
+            Assert.Equal("- nie podano użytkownika", Main.GetDocuments("", "tajne", "AES", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false));
+            Assert.Equal("- wskazany plik nie istnieje", Main.AcceptDocument("jan", "tajne", "AES", folder + "brak.xml", url, null, null, null, 0, false));
+        }
+
+        [Fact]
+        public void BcpGatewayTakesTheQueryOfAKnownUserOnly()
+        {
+            WebServiceBCP gateway = new WebServiceBCP();
+            Assert.Equal("", gateway.GetDocuments("jan", "tajne", "AES", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false));
+            Assert.Equal(SecurityError, gateway.GetDocuments("jan", "zle", "AES", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false));
+        }
+    }
+}
