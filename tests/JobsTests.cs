@@ -71,7 +71,7 @@ namespace wsPUESC.Tests
             byte[] content = Encoding.UTF8.GetBytes("<deklaracja>zażółć</deklaracja>");
             Send("tajne", "PoUS", content);
 
-            string result = Main.GetDocuments("jan", "tajne", "PoUS", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false);
+            string result = Main.GetDocuments("jan", "tajne", "PoUS", url, folder, DateTime.Today.AddDays(-1), DateTime.Today, false, null, null, null, 0, false);
             XmlNodeList attachments = Select(result, "/dokumenty/dokument/zalacznik");
             Assert.Equal(1, attachments.Count);
             Assert.Equal(content, File.ReadAllBytes(folder + attachments[0].Attributes["nazwa"].Value));
