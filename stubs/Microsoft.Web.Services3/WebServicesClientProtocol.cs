@@ -113,7 +113,7 @@ namespace Microsoft.Web.Services3
             public override void Flush()
             {
                 base.Flush();
-                if (depth == 0 && buffer.Length > 0)
+                if (depth == 0)
                 {
                     XmlDocument envelope = new XmlDocument();
                     envelope.PreserveWhitespace = true;

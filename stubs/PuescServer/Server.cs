@@ -1,6 +1,6 @@
 // Stand-in for PUESC's SEAP service (channel WS_PULL) and the BCP gateway, which can't be reached here.
-// It checks each request's username token as PUESC does, keeps the sent documents, puts an
-// acknowledgement into the sender's mailbox and answers GetDocuments from that mailbox.
+// It checks each request's username token as PUESC does, puts an acknowledgement, with
+// the sent document attached, into the sender's mailbox and answers GetDocuments from that mailbox.
 
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,6 @@ namespace PuescServer
 
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, string> passwords = new Dictionary<string, string>();
-        private readonly Dictionary<string, XElement> sent = new Dictionary<string, XElement>();
         private readonly List<MailboxDocument> mailbox = new List<MailboxDocument>();
 
         public Server(string prefix, IEnumerable<string> users)
@@ -159,7 +158,6 @@ namespace PuescServer
             string system = (string)document.Element(Types + "targetSystems").Element(Types + "system");
             string filename = (string)content.Attribute("filename");
             string sysRef = Guid.NewGuid().ToString();
-            sent[sysRef] = document;
 
             XElement acknowledgement = new XElement("potwierdzenie",
                 new XElement("sysRef", sysRef),
@@ -172,7 +170,8 @@ namespace PuescServer
             reply.Date = DateTime.Today;
             reply.Document = new XElement(Pull + "document",
                 new XElement(Types + "targetSystems", new XElement(Types + "system", system)),
-                Content("potwierdzenie_" + sysRef + ".xml", Encoding.UTF8.GetBytes(acknowledgement.ToString())),
+                new XElement(Types + "content", new XAttribute("filename", "potwierdzenie_" + sysRef + ".xml"), new XAttribute("mime", "application/xml"),
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes(acknowledgement.ToString()))),
                 new XElement(Types + "attachments", content.Attributes(), content.Value));
             mailbox.Add(reply);
 
@@ -204,11 +203,6 @@ namespace PuescServer
                 new XElement(Pull + "documentsCount", found.Count),
                 new XElement(Pull + "documentsInfo", found.Count > 0 ? "Znaleziono dokumentów: " + found.Count : "Brak dokumentów spełniających kryteria"),
                 found.Select(d => d.Document));
-        }
-
-        private static XElement Content(string filename, byte[] value)
-        {
-            return new XElement(Types + "content", new XAttribute("filename", filename), new XAttribute("mime", "application/xml"), Convert.ToBase64String(value));
         }
 
         private static byte[] Sha1(byte[] data)
