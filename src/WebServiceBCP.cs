@@ -16,7 +16,7 @@ namespace wsPUESC
 
         private GatewayService Auth(string Username, string Password, string url, string proxyUser, string proxyPass, string proxyUrl, int proxyPort, bool defaultProxy)
         {
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             RequestSoapExtension.RegisterSoapExtension(typeof(RequestSoapExtension), 1, System.Web.Services.Configuration.PriorityGroup.Low);
 
             GatewayService soapService = new GatewayService();
@@ -30,14 +30,15 @@ namespace wsPUESC
             }
             else
             {
+                NetworkCredential proxyCredentials = null;
                 if (!string.IsNullOrEmpty(proxyUser) || !string.IsNullOrEmpty(proxyPass))
                 {
-                    soapService.Credentials = new NetworkCredential(proxyUser, proxyPass);
+                    proxyCredentials = new NetworkCredential(proxyUser, proxyPass);
                 }
 
                 if (!string.IsNullOrEmpty(proxyUrl))
                 {
-                    soapService.Proxy = new WebProxy(proxyUrl, proxyPort);
+                    soapService.Proxy = new WebProxy(proxyUrl, proxyPort) { Credentials = proxyCredentials };
                 }
             }
 

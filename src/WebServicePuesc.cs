@@ -19,7 +19,7 @@ namespace wsPUESC
 
         private DocumentHandlingSvc Auth(string Username, string Password, string url, string proxyUser, string proxyPass, string proxyUrl, int proxyPort, bool defaultProxy)
         {
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             RequestSoapExtension.RegisterSoapExtension(typeof(RequestSoapExtension), 1, System.Web.Services.Configuration.PriorityGroup.Low);
 
             DocumentHandlingSvc soapService = new DocumentHandlingSvc();
@@ -32,14 +32,15 @@ namespace wsPUESC
             }
             else
             {
+                NetworkCredential proxyCredentials = null;
                 if (!string.IsNullOrEmpty(proxyUser) || !string.IsNullOrEmpty(proxyPass))
                 {
-                    soapService.Credentials = new NetworkCredential(proxyUser, proxyPass);
+                    proxyCredentials = new NetworkCredential(proxyUser, proxyPass);
                 }
 
                 if (!string.IsNullOrEmpty(proxyUrl))
                 {
-                    soapService.Proxy = new WebProxy(proxyUrl, proxyPort);
+                    soapService.Proxy = new WebProxy(proxyUrl, proxyPort) { Credentials = proxyCredentials };
                 }
             }
 

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using PuescServer;
 using Xunit;
@@ -20,10 +22,7 @@ namespace wsPUESC.Tests
 
         public JobsTests()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            url = FreeUrl();
             server = new Server(url, new[] { "jan:tajne" });
             server.Start();
 
@@ -35,6 +34,15 @@ namespace wsPUESC.Tests
         {
             server.Stop();
             Directory.Delete(folder, true);
+        }
+
+        private static string FreeUrl()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string free = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            return free;
         }
 
         private string Send(string password, string system, byte[] content)
@@ -83,6 +91,63 @@ namespace wsPUESC.Tests
         public void WrongPasswordIsRefused()
         {
             Assert.Equal(SecurityError, Send("zle", "AES", Encoding.UTF8.GetBytes("<deklaracja/>")));
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
+        }
+
+        [Fact]
+        public void ProxyUserSignsInToTheProxy()
+        {
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    Relay(proxy.AcceptTcpClient());
+                }
+            });
+            try
+            {
+                string result = Main.GetDocuments("jan", "tajne", "AES", "http://puesc.test/", folder, DateTime.Today, DateTime.Today, false, "pan", "haslo", "127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, false);
+                Assert.Equal("Brak dokumentów spełniających kryteria", result);
+                Assert.Equal("", new WebServiceBCP().GetDocuments("jan", "tajne", "AES", "http://puesc.test/", folder, DateTime.Today, DateTime.Today, false, "pan", "haslo", "127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, false));
+            }
+            finally
+            {
+                proxy.Stop();
+            }
+        }
+
+        // A proxy that asks for Basic credentials, then hands the request on to the stand-in server.
+        private void Relay(TcpClient connection)
+        {
+            using (connection)
+            {
+                NetworkStream stream = connection.GetStream();
+                string head = "";
+                while (!head.EndsWith("\r\n\r\n"))
+                {
+                    head += (char)stream.ReadByte();
+                }
+                WebHeaderCollection headers = new WebHeaderCollection();
+                string[] lines = head.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 1; i < lines.Length; i++)
+                {
+                    headers.Add(lines[i]);
+                }
+
+                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                if (headers["Proxy-Authorization"] == "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("pan:haslo")))
+                {
+                    byte[] body = new BinaryReader(stream).ReadBytes(int.Parse(headers["Content-Length"]));
+                    WebClient client = new WebClient();
+                    client.Headers["Content-Type"] = headers["Content-Type"];
+                    client.Headers["SOAPAction"] = headers["SOAPAction"];
+                    byte[] reply = client.UploadData(url, body);
+                    answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + client.ResponseHeaders["Content-Type"] + "\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n").Concat(reply).ToArray();
+                }
+                stream.Write(answer, 0, answer.Length);
+            }
         }
 
         [Fact]
@@ -98,6 +163,7 @@ namespace wsPUESC.Tests
             WebServiceBCP gateway = new WebServiceBCP();
             Assert.Equal("", gateway.GetDocuments("jan", "tajne", "AES", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false));
             Assert.Equal(SecurityError, gateway.GetDocuments("jan", "zle", "AES", url, folder, DateTime.Today, DateTime.Today, false, null, null, null, 0, false));
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
         }
     }
 }
