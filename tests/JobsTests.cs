@@ -22,7 +22,10 @@ namespace wsPUESC.Tests
 
         public JobsTests()
         {
-            url = FreeUrl();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
             server = new Server(url, new[] { "jan:tajne" });
             server.Start();
 
@@ -34,15 +37,6 @@ namespace wsPUESC.Tests
         {
             server.Stop();
             Directory.Delete(folder, true);
-        }
-
-        private static string FreeUrl()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string free = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            return free;
         }
 
         private string Send(string password, string system, byte[] content)
@@ -99,6 +93,7 @@ namespace wsPUESC.Tests
         {
             TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
+            int proxyPort = ((IPEndPoint)proxy.LocalEndpoint).Port;
             Task.Run(() =>
             {
                 while (true)
@@ -108,9 +103,9 @@ namespace wsPUESC.Tests
             });
             try
             {
-                string result = Main.GetDocuments("jan", "tajne", "AES", "http://puesc.test/", folder, DateTime.Today, DateTime.Today, false, "pan", "haslo", "127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, false);
+                string result = Main.GetDocuments("jan", "tajne", "AES", "http://puesc.test/", folder, DateTime.Today, DateTime.Today, false, "pan", "haslo", "127.0.0.1", proxyPort, false);
                 Assert.Equal("Brak dokumentów spełniających kryteria", result);
-                Assert.Equal("", new WebServiceBCP().GetDocuments("jan", "tajne", "AES", "http://puesc.test/", folder, DateTime.Today, DateTime.Today, false, "pan", "haslo", "127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, false));
+                Assert.Equal("", new WebServiceBCP().GetDocuments("jan", "tajne", "AES", "http://puesc.test/", folder, DateTime.Today, DateTime.Today, false, "pan", "haslo", "127.0.0.1", proxyPort, false));
             }
             finally
             {
