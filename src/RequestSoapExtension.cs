@@ -164,10 +164,10 @@ namespace wsPUESC
 
         private static string GetDateTime(string soapBodyString)
         {
-            int poczNonce = soapBodyString.IndexOf("Created>");
-            string DateTime = soapBodyString.Substring(poczNonce).Replace("Created>", "");
-            poczNonce = DateTime.IndexOf("<");
-            return DateTime.Substring(0, poczNonce);
+            int poczCreated = soapBodyString.IndexOf("Created>");
+            string Created = soapBodyString.Substring(poczCreated).Replace("Created>", "");
+            poczCreated = Created.IndexOf("<");
+            return Created.Substring(0, poczCreated);
         }
 
         private static byte[] buildBytes(string nonce, string createdString, string basedPassword)
