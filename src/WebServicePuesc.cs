@@ -152,7 +152,7 @@ namespace wsPUESC
                 adr.document.content = new contentType();
                 adr.document.content.filename = Path.GetFileName(filename);
                 adr.document.content.mime = mimeType.applicationxml;
-                adr.document.content.Value = Convert.FromBase64String(Convert.ToBase64String(File.ReadAllBytes(filename)));
+                adr.document.content.Value = File.ReadAllBytes(filename);
                 return svc.AcceptDocument(adr).result.sysRef;
             }
             catch (Exception e)
