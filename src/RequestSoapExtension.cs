@@ -182,7 +182,7 @@ namespace wsPUESC
             return dst;
         }
 
-        private static byte[] SHAOneHash(byte[] data)
+        private static byte[] SHA1Hash(byte[] data)
         {
             using (SHA1Managed sha1Managed = new SHA1Managed())
             {
@@ -192,12 +192,12 @@ namespace wsPUESC
 
         private static string HashPasswordString(string password)
         {
-            return System.Convert.ToBase64String(SHAOneHash(System.Text.Encoding.UTF8.GetBytes(password)));
+            return System.Convert.ToBase64String(SHA1Hash(System.Text.Encoding.UTF8.GetBytes(password)));
         }
 
         private static string HashPuescPassword(string nonce, string createdString, string password)
         {
-            return System.Convert.ToBase64String(SHAOneHash(buildBytes(nonce, createdString, HashPasswordString(password))));
+            return System.Convert.ToBase64String(SHA1Hash(buildBytes(nonce, createdString, HashPasswordString(password))));
         }
 
 
